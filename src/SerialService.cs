@@ -566,7 +566,7 @@ namespace Display {
 
             try {
                 string WEGHT = Encoding.ASCII.GetString(buffer).Substring(3, 5);
-                peso = Convert.ToInt32(WEGHT.Insert(WEGHT.Length - Convert.ToInt32(casas[0]), "."));
+                peso = Convert.ToInt32(Convert.ToDecimal(WEGHT.Insert(WEGHT.Length - Convert.ToInt32(casas[0]), "."), System.Globalization.CultureInfo.InvariantCulture));
             } catch(Exception ex) {
                 Log.GravarLog(ex);
 

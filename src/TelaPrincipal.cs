@@ -87,16 +87,23 @@ namespace Display
             labelCampoStatus.Text = "Status: Fechando o Programa.";
 
             // Only asks processes named mosquitto to close their main window; one without a window
-            // keeps running.
+            // keeps running (Mono's CloseMainWindow would end it, so it is asked only with a window).
             System.Diagnostics.Process[] processos = System.Diagnostics.Process.GetProcessesByName("mosquitto");
 
             foreach (System.Diagnostics.Process processoEncontrado in processos)
             {
-                processoEncontrado.CloseMainWindow();
+                if (processoEncontrado.MainWindowHandle != IntPtr.Zero)
+                {
+                    processoEncontrado.CloseMainWindow();
+                }
             }
 
 
-            Application.Exit();
+            // Mono's Application.Exit raises FormClosing again; only the first close calls it.
+            if (e.CloseReason != CloseReason.ApplicationExitCall)
+            {
+                Application.Exit();
+            }
 
         }
 
@@ -300,7 +307,7 @@ namespace Display
             this.campoPeso.Location = new Point(-1, 252);
             this.campoPeso.Name = "campoPeso";
             this.campoPeso.RightToLeft = RightToLeft.No;
-            this.campoPeso.Size = new Size(357, 87);
+            this.campoPeso.Size = new Size(357, 120);
             this.campoPeso.TabIndex = 4;
             this.campoPeso.Text = "0";
             this.campoPeso.TextAlign = ContentAlignment.TopRight;
