@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -52,6 +54,10 @@ namespace Display.Tests {
                 Assert.Equal("Status: Peso enviado ao servidor.", mostrado[1]);
                 Assert.Equal("12340", estavel.StandardOutput.ReadToEnd().Trim());
                 Assert.Equal("12340", auxiliar.StandardOutput.ReadToEnd().Trim());
+
+                // Closing the window leaves running a broker that has no window of its own.
+                Thread.Sleep(500);
+                new TcpClient("127.0.0.1", 1883).Close();
             }
         }
 
