@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Ports;
 using Xunit;
 
 namespace Display.Tests {
