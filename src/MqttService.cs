@@ -13,7 +13,6 @@ namespace Display {
 
         private string enderecoServidor;
         private TcpClient cliente;
-        private NetworkStream fluxo;
 
         /// <summary>
         /// Only keeps the address; Conectar opens the connection.
@@ -48,7 +47,6 @@ namespace Display {
                 }
 
                 cliente = novoCliente;
-                fluxo = novoFluxo;
             } catch(Exception) {
                 novoCliente.Close();
                 throw;
@@ -68,7 +66,7 @@ namespace Display {
                 EscreveTexto(corpo, topico);
                 byte[] dados = Encoding.UTF8.GetBytes(mensagem);
                 corpo.Write(dados, 0, dados.Length);
-                EnviaPacote(fluxo, 0x30, corpo.ToArray());
+                EnviaPacote(cliente.GetStream(), 0x30, corpo.ToArray());
             } catch(Exception e) {
                 Log.GravarLog(e);
 
@@ -78,7 +76,7 @@ namespace Display {
 
         public void Desconectar() {
             try {
-                EnviaPacote(fluxo, 0xE0, new byte[0]);
+                EnviaPacote(cliente.GetStream(), 0xE0, new byte[0]);
             } catch(Exception e) {
                 Log.GravarLog(e);
             }
@@ -92,7 +90,6 @@ namespace Display {
             }
 
             cliente = null;
-            fluxo = null;
         }
 
         /// <summary>
