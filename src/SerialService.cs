@@ -31,7 +31,7 @@ namespace Display {
                 if(File.Exists(xmlfile)) {
                     doc.Load(xmlfile);
 
-                    if(doc.GetElementsByTagName("enderecoServidor").Count > 0 &&
+                    if(doc.GetElementsByTagName("protocoloBalanca").Count > 0 &&
                         !String.IsNullOrEmpty(
                             doc.GetElementsByTagName("protocoloBalanca").Item(0).InnerText
                         )
@@ -338,6 +338,7 @@ namespace Display {
                 } catch(Exception e) {
                     // Logar mensagem
                     Log.GravarLog(e);
+                    portaSerial.Close();
 
                     leituraCorreta = false;
                     mensagemStatus = "Erro ao ler porta serial.";

@@ -36,6 +36,7 @@ namespace Display {
                 TelaConfiguracao SI = new TelaConfiguracao();
 
                 SI.ShowDialog();
+                SI.Dispose();
                 // Runs after the modal configuration screen closes, so the password screen closes
                 // with it.
                 Dispose();

@@ -216,7 +216,11 @@ namespace Display
             TelaAutenticacao telaAutenticacao = new TelaAutenticacao();
             telaAutenticacao.ShowDialog();
             // Rebuilds the broker client after the dialog so new address and topic take effect;
-            // the old client is replaced without being disconnected.
+            // the old client is disconnected first.
+            if (servicoMqtt.EstaConectado())
+            {
+                servicoMqtt.Desconectar();
+            }
             InicializarMqttService();
         }
 

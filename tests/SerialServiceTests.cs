@@ -78,6 +78,25 @@ namespace Display.Tests {
         }
 
         [Fact]
+        public void ProtocoloNaoDependeDoEnderecoDoServidor() {
+            using(new Indicador(@"D012340\r")) {
+                File.WriteAllText("appAlbetor.xml", "<configuracao><protocoloBalanca>digitrondgn</protocoloBalanca><porta>" + Indicador.Porta + "</porta></configuracao>");
+                SerialService servico = new SerialService();
+                servico.LerSerial(0);
+                servico.ProcessaProtocoloBalanca();
+
+                Assert.Equal(12340, servico.peso);
+            }
+
+            File.WriteAllText("appAlbetor.xml", "<configuracao><enderecoServidor>127.0.0.1</enderecoServidor></configuracao>");
+            SerialService semProtocolo = new SerialService();
+            semProtocolo.LerSerial(0);
+            semProtocolo.ProcessaProtocoloBalanca();
+
+            Assert.Equal(0, semProtocolo.peso);
+        }
+
+        [Fact]
         public void Toledop03IniciaComunicacaoNosPrimeirosCiclos() {
             SerialService servico = Le("toledop03", @"\x020 0012340000000\rX", 5);
 
