@@ -525,8 +525,8 @@ namespace Display {
             }
 
             try {
-                string WEGHT = Encoding.ASCII.GetString(buffer2);
-                peso = Convert.ToInt32(WEGHT.Substring(4, 6));
+                string textoPeso = Encoding.ASCII.GetString(buffer2);
+                peso = Convert.ToInt32(textoPeso.Substring(4, 6));
             } catch(Exception ex) {
                 Log.GravarLog(ex);
 
@@ -566,8 +566,8 @@ namespace Display {
             }
 
             try {
-                string WEGHT = Encoding.ASCII.GetString(buffer).Substring(3, 5);
-                peso = Convert.ToInt32(Convert.ToDecimal(WEGHT.Insert(WEGHT.Length - Convert.ToInt32(casas[0]), "."), System.Globalization.CultureInfo.InvariantCulture));
+                string textoPeso = Encoding.ASCII.GetString(buffer).Substring(3, 5);
+                peso = Convert.ToInt32(Convert.ToDecimal(textoPeso.Insert(textoPeso.Length - Convert.ToInt32(casas[0]), "."), System.Globalization.CultureInfo.InvariantCulture));
             } catch(Exception ex) {
                 Log.GravarLog(ex);
 
@@ -630,8 +630,8 @@ namespace Display {
             }
 
             try {
-                string WEGHT = Encoding.ASCII.GetString(buffer);
-                peso = Convert.ToInt32(WEGHT.Substring(4, 6));
+                string textoPeso = Encoding.ASCII.GetString(buffer);
+                peso = Convert.ToInt32(textoPeso.Substring(4, 6));
             } catch(Exception ex) {
                 Log.GravarLog(ex);
 
@@ -666,12 +666,12 @@ namespace Display {
             }
 
             try {
-                string WEGHT = Encoding.ASCII.GetString(buffer);
+                string textoPeso = Encoding.ASCII.GetString(buffer);
 
                 if(mini) {
-                    peso = Convert.ToInt32(WEGHT.Substring(1, 5));
+                    peso = Convert.ToInt32(textoPeso.Substring(1, 5));
                 } else {
-                    peso = Convert.ToInt32(WEGHT.Substring(1, 6));
+                    peso = Convert.ToInt32(textoPeso.Substring(1, 6));
                 }
             } catch(Exception ex) {
                 Log.GravarLog(ex);
