@@ -496,7 +496,7 @@ namespace Display {
             // Percorre o buffer e, ao encontrar o byte de início,
             // copia a partir dessa posição a informação de interesse.
             for(int i = 0; i <= tamanhoBytes - 1; i++) {
-                if(buffer[i] == Convert.ToByte(0x02) || buffer[i] == Convert.ToByte(0x02)) {
+                if(buffer[i] == 0x02) {
                     for(int t = 0; t <= 17; t++) {
                         buffer2[t] = buffer[i + t];
                     }
@@ -567,7 +567,7 @@ namespace Display {
 
             try {
                 string textoPeso = Encoding.ASCII.GetString(buffer).Substring(3, 5);
-                peso = Convert.ToInt32(Convert.ToDecimal(textoPeso.Insert(textoPeso.Length - Convert.ToInt32(casas[0]), "."), System.Globalization.CultureInfo.InvariantCulture));
+                peso = Convert.ToInt32(Convert.ToDecimal(textoPeso.Insert(textoPeso.Length - casas[0], "."), System.Globalization.CultureInfo.InvariantCulture));
             } catch(Exception ex) {
                 Log.GravarLog(ex);
 
