@@ -33,10 +33,10 @@ namespace Display {
             EventArgs e
         ) {
             if(validaLogin()) {
-                TelaConfiguracao SI = new TelaConfiguracao();
+                TelaConfiguracao telaConfiguracao = new TelaConfiguracao();
 
-                SI.ShowDialog();
-                SI.Dispose();
+                telaConfiguracao.ShowDialog();
+                telaConfiguracao.Dispose();
                 // Runs after the modal configuration screen closes, so the password screen closes
                 // with it.
                 Dispose();
