@@ -65,7 +65,7 @@ namespace Display
 
         //Eventos
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void TelaPrincipal_Load(object sender, EventArgs e)
         {
             System.Windows.Forms.Timer monitoraDados = new System.Windows.Forms.Timer();
 
@@ -382,7 +382,7 @@ namespace Display
             this.Name = "TelaPrincipal";
             this.Text = "Sistema Albetor - Display";
             this.FormClosing += new FormClosingEventHandler(this.Fechar);
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.TelaPrincipal_Load);
             this.campoStatus.ResumeLayout(false);
             this.campoStatus.PerformLayout();
             ((ISupportInitialize)(this.campoLogo)).EndInit();
